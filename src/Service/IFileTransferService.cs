@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.ServiceModel;
-using DatabaseLibrary;
-using LANROREX_ServiceInterface;
 
 namespace Service
 {
