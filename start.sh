@@ -35,7 +35,7 @@ http {
     }
 }
 CONF
-azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --skipApiVersionCheck -l "$run/azurite" &
+azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --skipApiVersionCheck --silent -l "$run/azurite" &
 pids+=($!)
 fastcgi-mono-server4 /applications=/:"$root/src/Service" /socket=tcp:127.0.0.1:9000 &
 pids+=($!)
