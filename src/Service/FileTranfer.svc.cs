@@ -293,7 +293,26 @@ namespace Service
         /// <param name="DirectoryName"></param>
         public void CreateFolder(string ParentDirectoryName, string DirectoryName)
         {
+            try
+            {
+                CloudStorageAccount storageAccount = CreateStorageAccountFromConnectionString(storage_name, storage_key);
+                CloudBlobClient serviceClient = storageAccount.CreateCloudBlobClient();
+                CloudBlobContainer blobContainer = serviceClient.GetContainerReference(ContainerName);
 
+                blobContainer.CreateIfNotExists();
+
+                // 블롭 저장소의 디렉토리는 그 아래 블롭이 있는 동안만 있으므로, 디렉토리 이름으로 빈 블롭을 둔다.
+                string blobPath = System.IO.Path.Combine(ParentDirectoryName.Replace("\\", "/"), DirectoryName) + "/";
+
+                blobContainer.GetBlockBlobReference(blobPath).UploadText("");
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
         }
 
         /// <summary>
@@ -302,7 +321,26 @@ namespace Service
         /// <param name="DirectoryName"></param>
         public void DeleteFolder(string DirectoryName)
         {
+            try
+            {
+                CloudStorageAccount storageAccount = CreateStorageAccountFromConnectionString(storage_name, storage_key);
+                CloudBlobClient serviceClient = storageAccount.CreateCloudBlobClient();
+                CloudBlobContainer blobContainer = serviceClient.GetContainerReference(ContainerName);
 
+                string prefix = DirectoryName.Replace("\\", "/").TrimEnd('/') + "/";
+
+                foreach (CloudBlockBlob blob in blobContainer.ListBlobs(prefix, true).OfType<CloudBlockBlob>())
+                {
+                    blob.Delete(DeleteSnapshotsOption.IncludeSnapshots);
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
         }
 
         /// <summary>
@@ -313,7 +351,27 @@ namespace Service
         /// <param name="NewDirectoryName"></param>
         public void RenameFolder(string ParentDirectoryName, string OldDirectoryName, string NewDirectoryName)
         {
+            try
+            {
+                CloudStorageAccount storageAccount = CreateStorageAccountFromConnectionString(storage_name, storage_key);
+                CloudBlobClient serviceClient = storageAccount.CreateCloudBlobClient();
+                CloudBlobContainer blobContainer = serviceClient.GetContainerReference(ContainerName);
 
+                string oldPrefix = System.IO.Path.Combine(ParentDirectoryName.Replace("\\", "/"), OldDirectoryName) + "/";
+                string newPrefix = System.IO.Path.Combine(ParentDirectoryName.Replace("\\", "/"), NewDirectoryName) + "/";
+
+                foreach (CloudBlockBlob blob in blobContainer.ListBlobs(oldPrefix, true).OfType<CloudBlockBlob>())
+                {
+                    CopyBlob(blob.Name, newPrefix + blob.Name.Substring(oldPrefix.Length), true, true);
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
         }
 
         public byte[] ReadFileByStream(string DirectoryName, string FileName)
@@ -389,16 +447,52 @@ namespace Service
 
         public void MoveFile(string SourceFileName, string TargetFileName, bool IsOverWrite)
         {
-
+            CopyBlob(SourceFileName, TargetFileName, IsOverWrite, true);
         }
 
         public void MoveFile(string SourceFileName, string TargetDirectory, string TargetFileName)
         {
-
+            MoveFile(SourceFileName, System.IO.Path.Combine(TargetDirectory.Replace("\\", "/"), TargetFileName), true);
         }
 
         public void CopyFile(string SourceFileName, string TargetDirectory, string TargetFileName, bool IsOverWrite)
         {
+            CopyBlob(SourceFileName, System.IO.Path.Combine(TargetDirectory.Replace("\\", "/"), TargetFileName), IsOverWrite, false);
+        }
+
+        /// <summary>
+        /// 파일을 서버 안에서 복사하고, IsMove이면 원본을 지운다.
+        /// </summary>
+        /// <param name="SourceFileName"></param>
+        /// <param name="TargetFileName"></param>
+        /// <param name="IsOverWrite"></param>
+        /// <param name="IsMove"></param>
+        static private void CopyBlob(string SourceFileName, string TargetFileName, bool IsOverWrite, bool IsMove)
+        {
+            try
+            {
+                CloudStorageAccount storageAccount = CreateStorageAccountFromConnectionString(storage_name, storage_key);
+                CloudBlobClient serviceClient = storageAccount.CreateCloudBlobClient();
+                CloudBlobContainer blobContainer = serviceClient.GetContainerReference(ContainerName);
+
+                CloudBlockBlob source = blobContainer.GetBlockBlobReference(SourceFileName.Replace("\\", "/"));
+                CloudBlockBlob target = blobContainer.GetBlockBlobReference(TargetFileName.Replace("\\", "/"));
+
+                if (target.Exists() && !IsOverWrite)
+                    return;
+
+                target.StartCopy(source);
+
+                if (IsMove)
+                    source.Delete(DeleteSnapshotsOption.IncludeSnapshots);
+            }
+            catch (Exception ex)
+            {
+                throw new FaultException(ex.Message);
+            }
+            finally
+            {
+            }
         }
     }
     #region 서버에 있는 파일들 정보

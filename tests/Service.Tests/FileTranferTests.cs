@@ -99,6 +99,76 @@ namespace Service.Tests
         }
 
         [Fact]
+        public void CreateFolder_IsListedUnderParent()
+        {
+            service.CreateFolder(dir, "new");
+
+            ServerDirectoryInfo folder = Assert.Single(service.GetRemoteDirectoryInfo(dir + "/"));
+            Assert.EndsWith(dir + "/new/", folder.DirPathName);
+        }
+
+        [Fact]
+        public void DeleteFolder_RemovesEveryBlobUnderIt()
+        {
+            service.CreateFile(dir + "/old", "a.txt", "a", true);
+            service.CreateFile(dir + "/old/deep", "b.txt", "b", true);
+
+            service.DeleteFolder(dir + "/old");
+
+            Assert.Empty(service.GetRemoteDirectoryInfo(dir + "/"));
+        }
+
+        [Fact]
+        public void RenameFolder_MovesNestedFiles()
+        {
+            service.CreateFile(dir + "/b", "a.txt", "a", true);
+            service.CreateFile(dir + "/b/deep", "b.txt", "b", true);
+
+            service.RenameFolder(dir, "b", "c");
+
+            Assert.EndsWith(dir + "/c/", Assert.Single(service.GetRemoteDirectoryInfo(dir + "/")).DirPathName);
+            Assert.Equal("a", service.ReadFile(dir + "/c", "a.txt"));
+            Assert.Equal("b", service.ReadFile(dir + "/c/deep", "b.txt"));
+        }
+
+        [Fact]
+        public void MoveFile_ReplacesTargetAndRemovesSource()
+        {
+            service.CreateFile(dir, "s.txt", "source", true);
+            service.CreateFile(dir + "/t", "m.txt", "old", true);
+
+            service.MoveFile(dir + "/s.txt", dir + "/t", "m.txt");
+
+            Assert.Equal("source", service.ReadFile(dir + "/t", "m.txt"));
+            Assert.Empty(service.GetRemoteFileInfo(dir + "/"));
+        }
+
+        [Fact]
+        public void MoveFile_ByFullPaths_OnServiceInstance()
+        {
+            service.CreateFile(dir, "s.txt", "source", true);
+
+            new FileTranfer().MoveFile(dir + "/s.txt", dir + "/moved.txt", false);
+
+            Assert.Equal("moved.txt", Assert.Single(service.GetRemoteFileInfo(dir + "/")).FileName);
+            Assert.Equal("source", service.ReadFile(dir, "moved.txt"));
+        }
+
+        [Fact]
+        public void CopyFile_KeepsSource_OverwriteOnlyWhenAsked()
+        {
+            service.CreateFile(dir, "s.txt", "first", true);
+
+            service.CopyFile(dir + "/s.txt", dir + "/c", "copy.txt", true);
+            Assert.Equal("first", service.ReadFile(dir, "s.txt"));
+            Assert.Equal("first", service.ReadFile(dir + "/c", "copy.txt"));
+
+            service.CreateFile(dir, "s.txt", "second", true);
+            service.CopyFile(dir + "/s.txt", dir + "/c", "copy.txt", false);
+            Assert.Equal("first", service.ReadFile(dir + "/c", "copy.txt"));
+        }
+
+        [Fact]
         public void ReadingMissingFile_RaisesFault()
         {
             Assert.ThrowsAny<FaultException>(() => service.ReadFile(dir, "missing.txt"));
