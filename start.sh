@@ -8,6 +8,9 @@ run=$(mktemp -d)
 pids=()
 stop() {
     kill "${pids[@]}" 2>/dev/null || true
+    # Azurite can stay up after it has closed; a second signal ends it.
+    for i in 1 2 3 4 5; do kill -0 "${pids[@]}" 2>/dev/null || break; sleep 1; done
+    kill "${pids[@]}" 2>/dev/null || true
     wait "${pids[@]}" 2>/dev/null || true
     rm -rf "$run"
 }
