@@ -1,9 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.ServiceModel;
-using System.Text;
-using Service;
 using Xunit;
 
 namespace Service.Tests
