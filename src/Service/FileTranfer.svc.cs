@@ -15,7 +15,7 @@ namespace Service
     {
         static private string storage_name = ConfigurationManager.AppSettings["STORAGE_NAME"].ToString();
         static private string storage_key = ConfigurationManager.AppSettings["STORAGE_KEY"].ToString();
-        static private string storage_conn = @"DefaultEndpointsProtocol=http;AccountName={0};AccountKey={1}";
+        static private string storage_conn = @"DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1}";
         static private string ContainerName = "fileroot";
 
         /// <summary>
@@ -278,7 +278,7 @@ namespace Service
             {
                 result.Add(new ServerDirectoryInfo
                 {
-                    DirName = Path.GetDirectoryName(directory.Uri.LocalPath),
+                    DirName = Path.GetFileName(Path.GetDirectoryName(directory.Uri.LocalPath)),
                     DirPathName = directory.Uri.LocalPath
                 });
             }
@@ -483,7 +483,17 @@ namespace Service
 
                 target.StartCopy(source);
 
-                if (IsMove)
+                // 복사는 비동기로 진행되므로, 끝날 때까지 기다린 뒤에 원본을 지운다.
+                while (target.CopyState.Status == CopyStatus.Pending)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    target.FetchAttributes();
+                }
+
+                if (target.CopyState.Status != CopyStatus.Success)
+                    throw new IOException(target.CopyState.StatusDescription);
+
+                if (IsMove && source.Uri != target.Uri)
                     source.Delete(DeleteSnapshotsOption.IncludeSnapshots);
             }
             catch (Exception ex)

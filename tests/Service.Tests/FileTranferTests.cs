@@ -57,6 +57,7 @@ namespace Service.Tests
 
             ServerDirectoryInfo folder = Assert.Single(service.GetRemoteDirectoryInfo(dir + "/"));
             Assert.EndsWith(dir + "/sub/", folder.DirPathName);
+            Assert.Equal("sub", folder.DirName);
         }
 
         [Fact]
@@ -138,6 +139,9 @@ namespace Service.Tests
 
             Assert.Equal("source", service.ReadFile(dir + "/t", "m.txt"));
             Assert.Empty(service.GetRemoteFileInfo(dir + "/"));
+
+            service.MoveFile(dir + "/t/m.txt", dir + "/t", "m.txt");
+            Assert.Equal("source", service.ReadFile(dir + "/t", "m.txt"));
         }
 
         [Fact]
