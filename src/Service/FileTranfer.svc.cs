@@ -26,12 +26,12 @@ namespace Service
         /// <returns></returns>
         static private CloudStorageAccount CreateStorageAccountFromConnectionString(string name, string key)
         {
-            string str = string.Format(storage_conn, name, key);
+            string connectionString = string.Format(storage_conn, name, key);
 
             CloudStorageAccount storageAccount;
             try
             {
-                storageAccount = CloudStorageAccount.Parse(str);
+                storageAccount = CloudStorageAccount.Parse(connectionString);
             }
             catch(FormatException)
             {
@@ -137,9 +137,9 @@ namespace Service
                 CloudBlobClient serviceClient = storageAccount.CreateCloudBlobClient();
                 CloudBlobContainer blobContainer = serviceClient.GetContainerReference(ContainerName);
                 IEnumerable<IListBlobItem> list = blobContainer.ListBlobs(RemoteLocation);
-                List<IListBlobItem> list2 = list.Where(b => b is CloudBlockBlob).ToList();
+                List<IListBlobItem> blobs = list.Where(b => b is CloudBlockBlob).ToList();
 
-                foreach (CloudBlockBlob blob in list2)
+                foreach (CloudBlockBlob blob in blobs)
                 {
                     result.Add(new ServerFileInfo
                     {
@@ -271,10 +271,10 @@ namespace Service
             CloudBlobClient serviceClient = storageAccount.CreateCloudBlobClient();
             CloudBlobContainer blobContainer = serviceClient.GetContainerReference(ContainerName);
             IEnumerable<IListBlobItem> list = blobContainer.ListBlobs(RemoteLocation);
-            List<IListBlobItem> list2 = list.Where(b => b is CloudBlobDirectory).ToList();
+            List<IListBlobItem> directories = list.Where(b => b is CloudBlobDirectory).ToList();
             List<ServerDirectoryInfo> result = new List<ServerDirectoryInfo>();
 
-            foreach (CloudBlobDirectory directory in list2)
+            foreach (CloudBlobDirectory directory in directories)
             {
                 result.Add(new ServerDirectoryInfo
                 {
